@@ -74,7 +74,8 @@ namespace EDIDTool
             if (status != tool_Status.done)
             {
                 // In silent mode no task is registered and no dialog is shown. The process exit
-                // code is the only result: 3010 after a flash, 0 when the platform does not match.
+                // code is the only result: 3010 after a flash, 3 when the flasher fails, 0 when
+                // the platform does not match.
                 // Any other combination falls through to the status switch with status still at
                 // initialization, so no case runs.
                 if (s_mode)
@@ -85,7 +86,8 @@ namespace EDIDTool
                     {
                         if (hybird_mode)
                         {
-                            FlashEDID();
+                            if (FlashEDID() != 0)
+                                Environment.Exit(3);
                             Environment.Exit(3010);
                         }
                     }

@@ -163,6 +163,7 @@ namespace EDIDTool.Tests
         public void AFailedFlashEndsWithExit3AndCleansUp()
         {
             File.WriteAllText(Path.Combine(tool, "new3.exe"), "#!/bin/sh\nexit 1\n");
+            Assert.Equal(3, Run("").Item1);
             Assert.Equal(3, Run("/f", "Return").Item1);
             AssertCleanedUp();
         }
