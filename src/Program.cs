@@ -398,7 +398,7 @@ namespace EDIDTool
 
         private static bool SysIDChk()
         {
-            string PNPID = string.Empty;
+            string SysID = string.Empty;
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2",
                 "SELECT * FROM Win32_BaseBoard");
             try
@@ -406,17 +406,17 @@ namespace EDIDTool
                 // When the query returns several boards, only the last Product value is kept. A
                 // failed query leaves the value empty, which makes the check return false.
                 foreach (ManagementObject queryObj in searcher.Get())
-                    PNPID = queryObj["Product"].ToString();
+                    SysID = queryObj["Product"].ToString();
             }
             catch (Exception ex)
             {
                 Console.WriteLine("{0} Exception occured", ex.ToString());
             }
 
-            Console.WriteLine("SysID : {0}", PNPID);
+            Console.WriteLine("SysID : {0}", SysID);
 
             // The board product ID must equal t_SysID, ignoring case.
-            return (!string.IsNullOrEmpty(PNPID) && string.Equals(PNPID, t_SysID, StringComparison.OrdinalIgnoreCase));
+            return (!string.IsNullOrEmpty(SysID) && string.Equals(SysID, t_SysID, StringComparison.OrdinalIgnoreCase));
         }
 
         private static bool VidoeCardChk()
